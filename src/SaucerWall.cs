@@ -1,0 +1,6 @@
+using UnityEngine;
+
+/// <summary>
+/// Inner wall of the ring.
+/// </summary>
+public class SaucerWall : MonoBehaviour { }
