@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Obi;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -205,7 +204,7 @@ public class GameHud : MonoBehaviour {
     }
 
     /// <param name="speaker">narrator name (yellow) — hides the robot portrait</param>
-    public void Say(string text, bool waitClick, string speaker = null) {
+    public void Say(string text, bool waitClick = false, string speaker = null) {
         string line = speaker == null ? text : "<color=#FFBE00>" + speaker + "</color>\n" + text;
         // only new NPC lines: re-rendering the frame-long shield noise every frame and
         // restarting the voice each frame is what was crackling and stuttering

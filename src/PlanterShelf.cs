@@ -141,15 +141,15 @@ public class PlanterShelf : MonoBehaviour
                 Quad(tSide, round[k], ring[k], ring[k2], round[k2], Vector3.up, Vector3.up, Vector3.up, Vector3.up);
                 // inner wall going down
                 Vector3 a = round[k], b = round[k2];
-                Vector3 a2 = a - Vector3.up * pitDepth, b2 = b - Vector3.up * pitDepth;
+                Vector3 p2 = a - Vector3.up * pitDepth, b2 = b - Vector3.up * pitDepth;
                 Vector3 na2 = centre - a; na2.y = 0; na2.Normalize();
                 Vector3 nb2 = centre - b; nb2.y = 0; nb2.Normalize();
-                Quad(tSide, a2, a, b, b2, na2, na2, nb2, nb2);
+                Quad(tSide, p2, a, b, b2, na2, na2, nb2, nb2);
                 // floor
                 int fb = v.Count;
                 // The floor has its own vertices so its triangles can go to the soil submesh;
                 // submesh 0 is the wood, submesh 1 the soil.
-                v.Add(centre - Vector3.up * pitDepth); v.Add(a2); v.Add(b2);
+                v.Add(centre - Vector3.up * pitDepth); v.Add(p2); v.Add(b2);
                 n.Add(Vector3.up); n.Add(Vector3.up); n.Add(Vector3.up);
                 Tri(tSoil, fb, fb + 1, fb + 2, Vector3.up);
             }
