@@ -112,13 +112,14 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            var list = new List<T>();
-            Collect(transform, includeInactive, list);
+            var list = new List<T>(GetComponents<T>());
+            foreach (Transform c in transform.children.ToArray()) Collect(c, includeInactive, list);
             return list.ToArray();
         }
+        // The object asked is always searched; below it, only active children unless asked for all.
         static void Collect<T>(Transform t, bool includeInactive, List<T> list)
         {
-            if (!includeInactive && !t.gameObject.activeInHierarchy) return;
+            if (!includeInactive && !t.gameObject.activeSelf) return;
             list.AddRange(t.gameObject.GetComponents<T>());
             foreach (Transform c in t.children.ToArray()) Collect(c, includeInactive, list);
         }
