@@ -191,18 +191,18 @@ public class Scene
         Transform hatch = new GameObject("Hatch").transform;
         hatch.SetParent(eng.transform, false);
         hatch.localPosition = home;
-        hatch.localRotation = Quaternion.Euler(0f, -135f, 0f);
+        hatch.localRotation = Quaternion.Euler(0f, -45f, 0f);      // long side along the ring, like the drone
         Transform leafA = Add<MeshFilter>("LeafA", hatch, new Vector3(0f, 0.01f, 1.25f)).transform;
         Transform leafB = Add<MeshFilter>("LeafB", hatch, new Vector3(0f, 0.01f, -1.25f)).transform;
-        drone = Add<DroneEglider>("Drone", eng.transform, home + Vector3.up * 2f);
-        drone.transform.localRotation = Quaternion.Euler(0f, -135f, 0f);
+        drone = Add<DroneEglider>("Drone", eng.transform, home);     // on the floor: the flat wheels and the box rest on it
+        drone.transform.localRotation = Quaternion.Euler(0f, -45f, 0f);   // wheels along the ring, on the circles above
         drone.room = rb;
         drone.box = Add<AtlasBox>("Box", drone.transform, Vector3.zero).transform;
         drone.box.gameObject.AddComponent<MeshRenderer>().sharedMaterial = Art.Material("drone");
         drone.squashLeft = new GameObject("SquashLeft").transform; drone.squashLeft.SetParent(drone.transform, false);
         drone.squashRight = new GameObject("SquashRight").transform; drone.squashRight.SetParent(drone.transform, false);
-        drone.rollLeft = Add<WireSphere>("Sphere_Left", drone.squashLeft, new Vector3(-drone.SideOffset, 0f, 0f)).transform;
-        drone.rollRight = Add<WireSphere>("Sphere_Right", drone.squashRight, new Vector3(drone.SideOffset, 0f, 0f)).transform;
+        drone.rollLeft = Add<WireSphere>("Sphere_Left", drone.squashLeft, Vector3.zero).transform;     // the squash sets the side offset
+        drone.rollRight = Add<WireSphere>("Sphere_Right", drone.squashRight, Vector3.zero).transform;
         glider = saucer.gameObject.AddComponent<GliderMission>();
         glider.drone = drone; glider.saucer = saucer; glider.hatch = hatch; glider.leafA = leafA; glider.leafB = leafB; glider.bay = eng;
         var droneSpot = new BayCrewArea.Spot { group = "drone", target = drone.transform, standLocal = Polar(21.5f, 135f) };
@@ -250,6 +250,7 @@ public class Scene
         {
             var chair = Add<CommsChair>("Chair_" + i, ship.comms.transform, Polar(18.1f, 90f + 45f * i, 0.6f));
             Art.Fill(chair);
+            chair.gameObject.AddComponent<Billboard>().cam = cam;
             comms.chairs.Add(chair.transform);
         }
 
@@ -287,7 +288,8 @@ public class Scene
     void BuildWorld()
     {
         var moon = new GameObject("Moon");
-        terrain = moon.AddComponent<MoonTerrain>();
+        // The terrain on its own object: its Clear removes every child it holds.
+        terrain = Add<MoonTerrain>("Terrain", moon.transform, Vector3.zero);
         terrain.map = map; terrain.follow = saucer.transform;
         Art.Fill(terrain);
         terrain.decals.Add(new MoonTerrain.Decal { name = "Rocks", uv = new Rect(0f, 0f, 0.5f, 0.5f), size = new Vector2(6f, 6f) });
@@ -298,6 +300,8 @@ public class Scene
         var dust = moon.AddComponent<DustSea>();
         dust.saucer = saucer;
         Art.Fill(dust);
+        dust.rects = new[] { new Vector4(0f, 0f, 0.5f, 1f), new Vector4(0.5f, 0f, 0.5f, 1f) };
+        dust.sizes = new[] { new Vector2(3f, 2f), new Vector2(2.4f, 1.6f) };
         var puffs = moon.AddComponent<MoonDust>();
         puffs.saucer = saucer;
         Art.Fill(puffs);

@@ -18,8 +18,8 @@ public class Billboard : MonoBehaviour
 
     static List<RingSegment> floors;
     /// <summary>
-    /// In play mode the floor list is built once and kept. In the editor it is rebuilt at most once
-    /// per frame, so newly added segments are picked up.
+    /// In play mode the floor list is built once and kept until a scene load destroys its segments.
+    /// In the editor it is rebuilt at most once per frame, so newly added segments are picked up.
     /// </summary>
     static int floorsFrame = -1; // editor without the cache: one lookup per frame is plenty
 
@@ -39,7 +39,7 @@ public class Billboard : MonoBehaviour
     // or weight-accepting segment, walls left out, that contains it.
     public static uint RoomMaskAt(Vector3 p)
     {
-        if (floors == null || (!Application.isPlaying && floorsFrame != Time.frameCount))
+        if (floors == null || floors.Exists(b => b == null) || (!Application.isPlaying && floorsFrame != Time.frameCount))
         {
             floors = new List<RingSegment>();
             foreach (RingSegment b in Object.FindObjectsByType<RingSegment>(FindObjectsSortMode.None))

@@ -13,7 +13,8 @@ public sealed class TestGame : IDisposable
 
     // settings: PlayerPrefs lines ("set_intro=0") written before the start.
     public TestGame(params string[] settings) : this(NewFolder(), settings) { }
-    public TestGame(string data, params string[] settings)
+    // Not params: with it, new TestGame("set_a=0", "set_b=0") would take the first setting as the folder.
+    public TestGame(string data, string[] settings)
     {
         Data = data;
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", data);
