@@ -26,7 +26,7 @@ namespace UnityEngine
                 foreach (Camera c in cameras)
                 {
                     if (!c.isActiveAndEnabled) continue;
-                    if (c.CompareTag("MainCamera")) return c;
+                    if (c.tag == "MainCamera") return c;
                     if (first == null) first = c;
                 }
                 return first;

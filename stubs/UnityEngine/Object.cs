@@ -134,7 +134,6 @@ namespace UnityEngine
             return default;
         }
 
-        public bool CompareTag(string value) => tag == value;
         public static GameObject Find(string name) => Engine.objects.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
     }
 
@@ -153,7 +152,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string value) => gameObject.CompareTag(value);
     }
 
     public class Behaviour : Component
@@ -180,7 +178,6 @@ namespace UnityEngine
         public void StopCoroutine(System.Collections.IEnumerator routine) { foreach (Coroutine c in coroutines) if (c.routine == routine) c.done = true; }
         public void StopAllCoroutines() { foreach (Coroutine c in coroutines) c.done = true; }
         public void Invoke(string methodName, float time) => Engine.Invoke(this, methodName, time);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
