@@ -174,9 +174,10 @@ public class Scene
         // Recon: the scanner panel on the outer wall and its console.
         Add<HoloPanel>("HoloPanel", ship.recon.transform, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Art.Material("holo");
         var desk = Add<ConsoleDesk>("ConsoleDesk", ship.recon.transform, Polar(27.5f, 45f));
+        ship.recon.GetComponent<RoomBounds>().arcs = new[] { new RoomBounds.ArcBlock { name = "ConsoleDesk", innerRadius = 26.5f, outerRadius = 29.9f, startAngle = 34f, endAngle = 56f, blockedOuter = true } };
         desk.transform.localRotation = Quaternion.Euler(0f, 45f, 0f);
         Area(ship.recon, "recon", Activity("Сканер", 2f, Step("console", "scan", 4f, 8f)), Activity("Обход", 1f, Step("@random", "stand", 2f, 4f)))
-            .spots.Add(new BayCrewArea.Spot { group = "console", target = desk.transform, standLocal = Polar(25.5f, 45f) });
+            .spots.Add(new BayCrewArea.Spot { group = "console", target = desk.transform, standLocal = Polar(25f, 45f) });
 
         // Engineering: the drone on its hatch, the hatch doors, the crew's drone jobs.
         var eng = ship.engineering;
@@ -228,6 +229,7 @@ public class Scene
 
         // Plants: the planter shelf and a station the crew harvest.
         Add<PlanterShelf>("PlanterShelf", ship.plants.transform, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Art.Material("planter");
+        ship.plants.GetComponent<RoomBounds>().arcs = new[] { new RoomBounds.ArcBlock { name = "PlanterShelf", innerRadius = 19.5f, outerRadius = 21f, startAngle = 270f, endAngle = 309f, blockedInner = true, height = 0.6f } };
         var bed = Add<MeshRenderer>("Bed", ship.plants.transform, Polar(25f, 330f));
         bed.gameObject.AddComponent<MeshFilter>();
         bed.sharedMaterial = Art.Material("bed");
