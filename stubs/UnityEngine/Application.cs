@@ -36,7 +36,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static Action<string> output = s => Console.Error.WriteLine(s);
-        public static void Log(object message) => output("log: " + message);
         public static void LogWarning(object message) => output("warning: " + message);
         public static void LogError(object message) => output("error: " + message);
         public static void LogException(Exception e) => output("exception: " + e);

@@ -21,15 +21,14 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         AudioClip clipValue;
-        bool playing, paused;
-        float startedAt, from, pausedAt;
+        bool playing;
+        float startedAt, from;
         readonly List<float> oneShotsUntil = new List<float>();
 
         static float Now => Time.unscaledTime;
 
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
@@ -46,21 +45,21 @@ namespace UnityEngine
             set
             {
                 if (ReferenceEquals(value, clipValue)) return;
-                playing = paused = false;
+                playing = false;
                 from = 0f;
                 clipValue = value;
             }
         }
 
         float Length => clipValue != null ? clipValue.length : 0f;
-        float Position => from + ((paused ? pausedAt : Now) - startedAt) * pitch;
+        float Position => from + (Now - startedAt) * pitch;
 
         // Ends a non-looping clip once its length has passed, and forgets finished one-shots; a
         // source whose object was switched off has stopped.
         void Settle()
         {
             if (!isActiveAndEnabled) { Stop(); return; }
-            if (playing && (clipValue == null || (!loop && Position >= Length))) { playing = paused = false; from = 0f; }
+            if (playing && (clipValue == null || (!loop && Position >= Length))) { playing = false; from = 0f; }
             oneShotsUntil.RemoveAll(until => Now >= until);
         }
 
@@ -69,7 +68,7 @@ namespace UnityEngine
             get
             {
                 Settle();
-                return (playing && !paused) || oneShotsUntil.Count > 0;
+                return playing || oneShotsUntil.Count > 0;
             }
         }
 
@@ -85,41 +84,26 @@ namespace UnityEngine
             set
             {
                 from = Mathf.Clamp(value, 0f, Length);
-                startedAt = paused ? pausedAt : Now;
+                startedAt = Now;
             }
         }
 
-        // Starts from `time` when stopped, from the beginning when already playing or paused.
+        // Starts from `time` when stopped, from the beginning when already playing.
         public void Play()
         {
             if (clipValue == null) return;
             if (!isActiveAndEnabled) { Debug.LogWarning("Can not play a disabled audio source"); return; }
             Settle();
             if (playing) from = 0f;
-            playing = true; paused = false;
+            playing = true;
             startedAt = Now;
         }
 
         public void Stop()
         {
-            playing = paused = false;
+            playing = false;
             from = 0f;
             oneShotsUntil.Clear();
-        }
-
-        public void Pause()
-        {
-            Settle();
-            if (!playing || paused) return;
-            paused = true;
-            pausedAt = Now;
-        }
-
-        public void UnPause()
-        {
-            if (!paused) return;
-            startedAt += Now - pausedAt;
-            paused = false;
         }
 
         // Plays over whatever else the source plays; counts toward isPlaying until the clip ends.

@@ -14,7 +14,6 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float aspect => (float)Screen.width / Screen.height;
 
         // The first enabled camera on an active object tagged MainCamera, else the first enabled one.
@@ -282,7 +281,6 @@ namespace UnityEngine
         int[] tris = new int[0];
         Bounds meshBounds;
 
-        public bool convex { get; set; }
         public Mesh sharedMesh
         {
             get => meshValue;

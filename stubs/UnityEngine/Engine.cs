@@ -166,7 +166,6 @@ namespace UnityEngine
                     case IEnumerator inner when !(inner is CustomYieldInstruction): co.stack.Push(inner); continue;
                     case CustomYieldInstruction y: co.wait = () => !y.keepWaiting; break;
                     case WaitForSeconds w: { float until = Time.time + w.seconds; co.wait = () => Time.time >= until; break; }
-                    case WaitForSecondsRealtime w: { float until = Time.unscaledTime + w.seconds; co.wait = () => Time.unscaledTime >= until; break; }
                     case Coroutine other: co.wait = () => other.done; break;
                     default: { int frame = Time.frameCount; co.wait = () => Time.frameCount > frame; break; }
                 }
@@ -240,7 +239,6 @@ namespace UnityEngine
         internal bool done;
     }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) => this.seconds = seconds; }
-    public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float seconds; public WaitForSecondsRealtime(float seconds) => this.seconds = seconds; }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }

@@ -25,11 +25,6 @@ namespace UnityEngine
         public Vector2[] uv { get => Copy(uvData[0]); set => uvData[0] = Copy(value); }
         public Vector2[] uv2 { get => Copy(uvData[1]); set => uvData[1] = Copy(value); }
         public Color[] colors { get => Copy(colorData); set => colorData = Copy(value); }
-        public Color32[] colors32
-        {
-            get => Array.ConvertAll(colorData, Texture2D.ToColor32);
-            set => colorData = value == null ? new Color[0] : Array.ConvertAll(value, Texture2D.ToColor);
-        }
 
         // Assigning triangles leaves one submesh and recalculates the bounds, as the engine documents.
         public int[] triangles
@@ -153,7 +148,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] slots = new Material[0];
-        readonly HashSet<Material> instances = new HashSet<Material>();
         readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
@@ -170,29 +164,6 @@ namespace UnityEngine
                 if (slots.Length == 0) slots = new Material[1];
                 slots[0] = value;
             }
-        }
-        public Material[] sharedMaterials { get => (Material[])slots.Clone(); set => slots = value == null ? new Material[0] : (Material[])value.Clone(); }
-
-        // Reading material(s) gives this renderer its own copies of the shared ones, once.
-        public Material material { get => Instance(0); set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < slots.Length; i++) Instance(i);
-                return (Material[])slots.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-        Material Instance(int i)
-        {
-            if (i >= slots.Length || slots[i] == null) return null;
-            if (!instances.Contains(slots[i]))
-            {
-                slots[i] = new Material(slots[i]) { name = slots[i].name + " (Instance)" };
-                instances.Add(slots[i]);
-            }
-            return slots[i];
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -278,24 +249,19 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        static readonly int ColorId = Shader.PropertyToID("_Color"), MainTexId = Shader.PropertyToID("_MainTex");
+        static readonly int ColorId = Shader.PropertyToID("_Color");
         internal readonly PropertyStore values = new PropertyStore();
-        readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader) => this.shader = shader;
         public Material(Material source)
         {
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             values.CopyFrom(source.values);
-            keywords.UnionWith(source.keywords);
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
-        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
+        public Color color { get => values.ColorOf(ColorId); set => values.Set(ColorId, value); }
 
         // A placeholder shader declares no properties, so a material has those it was given.
         public bool HasProperty(string name) => values.Has(Shader.PropertyToID(name));
@@ -305,10 +271,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => values.Set(nameID, value);
         public float GetFloat(string name) => values.FloatOf(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => values.FloatOf(nameID);
-        public void SetColor(string name, Color value) => values.Set(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => values.Set(nameID, value);
-        public Color GetColor(string name) => values.ColorOf(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.ColorOf(nameID);
         public void SetVector(string name, Vector4 value) => values.Set(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => values.Set(nameID, value);
         public Vector4 GetVector(string name) => values.VectorOf(Shader.PropertyToID(name));
@@ -317,27 +279,18 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => values.Set(nameID, value);
         public Texture GetTexture(string name) => values.TextureOf(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => values.TextureOf(nameID);
-
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertyStore values = new PropertyStore();
 
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
 
         public void SetFloat(string name, float value) => values.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values.Set(nameID, value);
         public float GetFloat(string name) => values.FloatOf(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => values.FloatOf(nameID);
-        public void SetColor(string name, Color value) => values.Set(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => values.Set(nameID, value);
-        public Color GetColor(string name) => values.ColorOf(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.ColorOf(nameID);
         public void SetVector(string name, Vector4 value) => values.Set(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => values.Set(nameID, value);
         public Vector4 GetVector(string name) => values.VectorOf(Shader.PropertyToID(name));
@@ -388,8 +341,6 @@ namespace UnityEngine
         public static float GetGlobalFloat(int nameID) => globals.FloatOf(nameID);
         public static Vector4 GetGlobalVector(string name) => globals.VectorOf(PropertyToID(name));
         public static Vector4 GetGlobalVector(int nameID) => globals.VectorOf(nameID);
-        public static Color GetGlobalColor(string name) => globals.ColorOf(PropertyToID(name));
-        public static Color GetGlobalColor(int nameID) => globals.ColorOf(nameID);
         public static Texture GetGlobalTexture(string name) => globals.TextureOf(PropertyToID(name));
         public static Texture GetGlobalTexture(int nameID) => globals.TextureOf(nameID);
         public static Matrix4x4 GetGlobalMatrix(string name) => globals.MatrixOf(PropertyToID(name));
@@ -443,16 +394,6 @@ namespace UnityEngine
         Color Stored(Color c) => Channels == 1 ? new Color(c.r, 0f, 0f, 1f) : c;
 
         public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-        public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = Stored(color);
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void SetPixels(Color[] colors)
-        {
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Stored(colors[i]);
-        }
-        public void SetPixels32(Color32[] colors)
-        {
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Stored(ToColor(colors[i]));
-        }
 
         // Raw data in the texture's format: floats as they are, bytes as 0..255.
         public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
@@ -475,8 +416,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         internal static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        internal static Color32 ToColor32(Color c) => new Color32(Byte(c.r), Byte(c.g), Byte(c.b), Byte(c.a));
-        static byte Byte(float v) => (byte)Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);
     }
 
     // pivot is in pixels of the sprite's rect; bounds are in world units (pixelsPerUnit pixels each),
