@@ -265,20 +265,9 @@ namespace UnityEngine
 
         // A placeholder shader declares no properties, so a material has those it was given.
         public bool HasProperty(string name) => values.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => values.Has(nameID);
-
+        public float GetFloat(string name) => values.FloatOf(Shader.PropertyToID(name));
         public void SetFloat(string name, float value) => values.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values.Set(nameID, value);
-        public float GetFloat(string name) => values.FloatOf(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.FloatOf(nameID);
-        public void SetVector(string name, Vector4 value) => values.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => values.Set(nameID, value);
-        public Vector4 GetVector(string name) => values.VectorOf(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => values.VectorOf(nameID);
-        public void SetTexture(string name, Texture value) => values.Set(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => values.Set(nameID, value);
-        public Texture GetTexture(string name) => values.TextureOf(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => values.TextureOf(nameID);
     }
 
     public sealed class MaterialPropertyBlock
@@ -289,20 +278,15 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => values.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values.Set(nameID, value);
-        public float GetFloat(string name) => values.FloatOf(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.FloatOf(nameID);
-        public void SetVector(string name, Vector4 value) => values.Set(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => values.Set(nameID, value);
-        public Vector4 GetVector(string name) => values.VectorOf(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => values.VectorOf(nameID);
         public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int nameID, Vector4[] values) => this.values.Set(nameID, values.Clone());
-        public Vector4[] GetVectorArray(string name) => values.VectorArrayOf(Shader.PropertyToID(name));
-        public Vector4[] GetVectorArray(int nameID) => values.VectorArrayOf(nameID);
         public void SetTexture(string name, Texture value) => values.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => values.Set(nameID, value);
+        public float GetFloat(string name) => values.FloatOf(Shader.PropertyToID(name));
+        public Vector4 GetVector(string name) => values.VectorOf(Shader.PropertyToID(name));
+        public Vector4[] GetVectorArray(string name) => values.VectorArrayOf(Shader.PropertyToID(name));
         public Texture GetTexture(string name) => values.TextureOf(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => values.TextureOf(nameID);
     }
 
     // A named placeholder; the global values the scripts set are kept so they can be read back.
