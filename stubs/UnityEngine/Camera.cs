@@ -185,30 +185,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        internal override Bounds LocalBounds => new Bounds(center, Vector3.one * radius * 2f);
-        internal override void Fit(Mesh mesh)
-        {
-            Vector3 e = mesh.bounds.extents;
-            center = mesh.bounds.center;
-            radius = Math.Max(e.x, Math.Max(e.y, e.z));
-        }
-
-        // The radius scales with the largest axis of the object's scale.
-        internal override bool Hit(Ray ray, out float distance, out Vector3 normal)
-        {
-            Vector3 s = transform.lossyScale, c = transform.TransformPoint(center);
-            normal = Vector3.zero;
-            if (!RaySphere(ray, c, radius * MaxAbs(s.x, MaxAbs(s.y, s.z)), out distance)) return false;
-            normal = (ray.GetPoint(distance) - c).normalized;
-            return true;
-        }
-    }
-
     public sealed class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -326,7 +302,7 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cylinder, Plane }
 
     public partial class GameObject
     {
@@ -339,9 +315,6 @@ namespace UnityEngine
             go.AddComponent<MeshRenderer>().sharedMaterial = Primitives.DefaultMaterial;
             switch (type)
             {
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule:
                 case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 default: go.AddComponent<MeshCollider>(); break;
             }
@@ -349,8 +322,7 @@ namespace UnityEngine
         }
     }
 
-    // Cube 1x1x1, sphere of radius 0.5, capsule and cylinder 2 high with radius 0.5, plane 10x10 in
-    // XZ facing up, quad 1x1 in XY facing -Z; all centred on the origin.
+    // Cylinder 2 high with radius 0.5, plane 10x10 in XZ facing up; both centred on the origin.
     static class Primitives
     {
         static readonly Dictionary<PrimitiveType, Mesh> meshes = new Dictionary<PrimitiveType, Mesh>();
@@ -364,29 +336,8 @@ namespace UnityEngine
             var b = new Builder();
             switch (type)
             {
-                case PrimitiveType.Cube:
-                    foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back })
-                    {
-                        Vector3 u = Math.Abs(n.y) > 0.5f ? Vector3.right : Vector3.up, w = Vector3.Cross(n, u);
-                        Vector3 c = n * 0.5f;
-                        b.Quad(c - u * 0.5f - w * 0.5f, c + u * 0.5f - w * 0.5f, c + u * 0.5f + w * 0.5f, c - u * 0.5f + w * 0.5f, n);
-                    }
-                    break;
-                case PrimitiveType.Quad:
-                    b.Quad(new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(0.5f, 0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f), Vector3.back);
-                    break;
                 case PrimitiveType.Plane:
                     b.Grid(10, 10f);
-                    break;
-                case PrimitiveType.Sphere:
-                    b.Lathe(Arc(0f, Mathf.PI, 16, 0f));
-                    break;
-                case PrimitiveType.Capsule:
-                    {
-                        var profile = Arc(0f, Mathf.PI * 0.5f, 8, 0.5f);
-                        profile.AddRange(Arc(Mathf.PI * 0.5f, Mathf.PI, 8, -0.5f));
-                        b.Lathe(profile);
-                    }
                     break;
                 case PrimitiveType.Cylinder:
                     b.Lathe(new List<(float, float, Vector2)>
@@ -398,19 +349,6 @@ namespace UnityEngine
                     break;
             }
             return meshes[type] = b.ToMesh(type.ToString());
-        }
-
-        // Half circle profile points of radius 0.5 from angle a0 to a1 (0 at the top), moved up by y.
-        static List<(float r, float y, Vector2 n)> Arc(float a0, float a1, int steps, float y)
-        {
-            var list = new List<(float, float, Vector2)>();
-            for (int i = 0; i <= steps; i++)
-            {
-                float a = a0 + (a1 - a0) * i / steps;
-                var n = new Vector2(Mathf.Sin(a), Mathf.Cos(a));
-                list.Add((0.5f * n.x, 0.5f * n.y + y, n));
-            }
-            return list;
         }
 
         sealed class Builder
@@ -432,13 +370,6 @@ namespace UnityEngine
                 if (cross.sqrMagnitude < 1e-14f) return;
                 if (Vector3.Dot(cross, facing) >= 0f) { t.Add(a); t.Add(b); t.Add(c); }
                 else { t.Add(a); t.Add(c); t.Add(b); }
-            }
-
-            public void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 normal)
-            {
-                int i = Add(a, normal, new Vector2(0f, 0f)), j = Add(b, normal, new Vector2(1f, 0f));
-                int k = Add(c, normal, new Vector2(1f, 1f)), l = Add(d, normal, new Vector2(0f, 1f));
-                Tri(i, j, k, normal); Tri(i, k, l, normal);
             }
 
             public void Grid(int cells, float size)

@@ -89,46 +89,12 @@ namespace UnityEngine
         }
     }
 
-    [Serializable]
-    public struct Keyframe
-    {
-        public float time, value, inTangent, outTangent;
-
-        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent) {
-            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
-        }
-    }
-
-    // Clamps outside the keys; between two keys a cubic Hermite spline from their value and tangents.
+    // No key can be set on a curve here, so every curve is empty and evaluates to 0.
     [Serializable]
     public class AnimationCurve
     {
-        Keyframe[] k = new Keyframe[0];
+        public int length => 0;
 
-        public AnimationCurve() { }
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
-        public Keyframe[] keys {
-            get => (Keyframe[])k.Clone();
-            set { k = value != null ? (Keyframe[])value.Clone() : new Keyframe[0]; Array.Sort(k, (p, q) => p.time.CompareTo(q.time)); }
-        }
-
-        public int length => k.Length;
-
-        public float Evaluate(float time) {
-            if (k.Length == 0) return 0f;
-            if (time <= k[0].time) return k[0].value;
-            if (time >= k[k.Length - 1].time) return k[k.Length - 1].value;
-            int i = 1;
-            while (k[i].time < time) i++;
-            Keyframe a = k[i - 1], b = k[i];
-            float dt = b.time - a.time;
-            if (dt <= 0f) return b.value;
-            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
-            float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-            return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * a.outTangent * dt
-                 + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * b.inTangent * dt;
-        }
+        public float Evaluate(float time) => 0f;
     }
 }

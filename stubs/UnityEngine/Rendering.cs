@@ -23,7 +23,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => Copy(vertexData); set => SetVertexData(Copy(value)); }
         public Vector3[] normals { get => Copy(normalData); set => normalData = Copy(value); }
         public Vector2[] uv { get => Copy(uvData[0]); set => uvData[0] = Copy(value); }
-        public Vector2[] uv2 { get => Copy(uvData[1]); set => uvData[1] = Copy(value); }
         public Color[] colors { get => Copy(colorData); set => colorData = Copy(value); }
 
         // Assigning triangles leaves one submesh and recalculates the bounds, as the engine documents.
@@ -315,20 +314,14 @@ namespace UnityEngine
         public static void SetGlobalVector(string name, Vector4 value) => globals.Set(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => globals.Set(nameID, value);
         public static void SetGlobalColor(string name, Color value) => globals.Set(PropertyToID(name), value);
-        public static void SetGlobalColor(int nameID, Color value) => globals.Set(nameID, value);
         public static void SetGlobalTexture(string name, Texture value) => globals.Set(PropertyToID(name), value);
         public static void SetGlobalTexture(int nameID, Texture value) => globals.Set(nameID, value);
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => globals.Set(PropertyToID(name), value);
         public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => globals.Set(nameID, value);
 
         public static float GetGlobalFloat(string name) => globals.FloatOf(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => globals.FloatOf(nameID);
         public static Vector4 GetGlobalVector(string name) => globals.VectorOf(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => globals.VectorOf(nameID);
         public static Texture GetGlobalTexture(string name) => globals.TextureOf(PropertyToID(name));
-        public static Texture GetGlobalTexture(int nameID) => globals.TextureOf(nameID);
         public static Matrix4x4 GetGlobalMatrix(string name) => globals.MatrixOf(PropertyToID(name));
-        public static Matrix4x4 GetGlobalMatrix(int nameID) => globals.MatrixOf(nameID);
     }
 
     public enum TextureFormat { RGBA32 = 4, RFloat = 18 }
