@@ -172,10 +172,13 @@ public class Scene
         Art.Fill(crowd);
 
         // Recon: the scanner panel on the outer wall and its console.
-        Add<HoloPanel>("HoloPanel", ship.recon.transform, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Art.Material("holo");
-        var desk = Add<ConsoleDesk>("ConsoleDesk", ship.recon.transform, Polar(27.5f, 45f));
-        ship.recon.GetComponent<RoomBounds>().arcs = new[] { new RoomBounds.ArcBlock { name = "ConsoleDesk", innerRadius = 26.5f, outerRadius = 29.9f, startAngle = 34f, endAngle = 56f, blockedOuter = true } };
-        desk.transform.localRotation = Quaternion.Euler(0f, 45f, 0f);
+        var panel = Add<HoloPanel>("HoloPanel", ship.recon.transform, Vector3.zero);
+        panel.GetComponent<MeshRenderer>().sharedMaterial = Art.Material("holo");
+        panel.mover = saucer.transform;
+        // The desk's back to the outer wall (its corners inside the panel's radius), its front toward the stand spot.
+        var desk = Add<ConsoleDesk>("ConsoleDesk", ship.recon.transform, Polar(29f, 45f));
+        ship.recon.GetComponent<RoomBounds>().arcs = new[] { new RoomBounds.ArcBlock { name = "ConsoleDesk", innerRadius = 26.9f, outerRadius = 29.9f, startAngle = 34f, endAngle = 56f, blockedOuter = true } };
+        desk.transform.localRotation = Quaternion.Euler(0f, 225f, 0f);
         Area(ship.recon, "recon", Activity("Сканер", 2f, Step("console", "scan", 4f, 8f)), Activity("Обход", 1f, Step("@random", "stand", 2f, 4f)))
             .spots.Add(new BayCrewArea.Spot { group = "console", target = desk.transform, standLocal = Polar(25f, 45f) });
 
@@ -227,7 +230,7 @@ public class Scene
         Add<JunkHeap>("JunkHeap", ship.prayer.transform, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Art.Material("junk");
         ship.prayer.GetComponent<RoomBounds>().arcs = new[] { new RoomBounds.ArcBlock { name = "JunkHeap", innerRadius = 20f, outerRadius = 29f, startAngle = 180f, endAngle = 197f, blockedStart = true } };
 
-        // Plants: the planter shelf and a station the crew harvest.
+        // Plants: the planter shelf and a station the crew harvest and plant again.
         Add<PlanterShelf>("PlanterShelf", ship.plants.transform, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Art.Material("planter");
         ship.plants.GetComponent<RoomBounds>().arcs = new[] { new RoomBounds.ArcBlock { name = "PlanterShelf", innerRadius = 19.5f, outerRadius = 21f, startAngle = 270f, endAngle = 309f, blockedInner = true, height = 0.6f } };
         var bed = Add<MeshRenderer>("Bed", ship.plants.transform, Polar(25f, 330f));
@@ -236,6 +239,7 @@ public class Scene
         var swap = bed.gameObject.AddComponent<StationSwap>();
         Art.Fill(swap);
         Area(ship.plants, "plants", Activity("Урожай", 1f, Step("bed", "harvest", 3f, 5f, BayCrewArea.Swap.MakeEmpty), Step("@random", "stand", 2f, 3f)),
+                Activity("Посадка", 1f, Step("bed", "harvest", 3f, 5f, BayCrewArea.Swap.MakeFull), Step("@random", "stand", 2f, 3f)),
                 Activity("Обход", 1f, Step("@random", "stand", 2f, 4f)))
             .spots.Add(new BayCrewArea.Spot { group = "bed", target = bed.transform, standLocal = Polar(23f, 330f), swap = swap });
 
@@ -268,7 +272,8 @@ public class Scene
         Add<CurvedPicture>("CurvedPicture", ship.electrical.transform, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Art.Material("picture");
         Add<Spin>("Fan", ship.electrical.transform, Polar(17f, 300f, 3f));
         Area(ship.electrical, "electrical", Activity("Обход", 1f, Step("@random", "stand", 2f, 4f)));
-        var box = Add<WallBox>("WallBox", ship.electrical.transform, Polar(9f, 250f));
+        var box = Add<WallBox>("WallBox", ship.electrical.transform, Polar(14f, 225f));   // the divider to comms
+        box.transform.localRotation = Quaternion.Euler(0f, 45f, 0f);                          // its length along the radius
         box.gameObject.AddComponent<MeshRenderer>().sharedMaterial = Art.Material("wallbox");
 
         storm = saucer.gameObject.AddComponent<SolarStorm>();
@@ -279,6 +284,16 @@ public class Scene
         var light = Add<Light>("AlertLight", saucer.transform, new Vector3(0f, 12f, 0f));
         alert.swaps = new[] { new AlertMode.Swap { renderer = rim.GetComponent<MeshRenderer>(), normal = rim.GetComponent<MeshRenderer>().sharedMaterial, warning = Art.Material("rim_warning") } };
         alert.lights = new[] { new AlertMode.LightSwap { light = light } };
+        // The mode button, bottom-left on the HUD's canvas: a click toggles the mode, its text shows it.
+        var alertBtn = new GameObject("Btn_Alert", typeof(RectTransform), typeof(Image), typeof(Button));
+        alertBtn.transform.SetParent(hud.transform, false);
+        GameHud.Place((RectTransform)alertBtn.transform, Vector2.zero, Vector2.zero, new Vector2(12, 12), new Vector2(312, 72));
+        alertBtn.GetComponent<Image>().sprite = hud.buttonSprite;
+        alertBtn.GetComponent<Button>().onClick.AddListener(alert.Toggle);
+        alert.label = new GameObject("Text", typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+        alert.label.transform.SetParent(alertBtn.transform, false);
+        GameHud.Fill(alert.label.rectTransform);
+        alert.label.font = hud.font; alert.label.fontSize = 24; alert.label.alignment = TextAnchor.MiddleCenter; alert.label.raycastTarget = false;
         saucer.gameObject.AddComponent<OutlineToggle>();
         saucer.gameObject.AddComponent<WallHover>().cam = cam;
         dragger = saucer.gameObject.AddComponent<WeightDragger>();
@@ -411,13 +426,11 @@ public static class Art
     public static AudioClip Clip(string name) => AudioClip.Blank(name, 2f);
     public static Font Font(string name) => new Font(name);
 
-    // Fills every empty art field of a component or asset (and of its plain serializable parts),
-    // except those named: optional art whose absence the script handles differently.
-    public static void Fill(object target, params string[] except)
+    // Fills every empty art field of a component or asset (and of its plain serializable parts).
+    public static void Fill(object target)
     {
         foreach (FieldInfo f in target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
         {
-            if (Array.IndexOf(except, f.Name) >= 0) continue;
             object v = f.GetValue(target);
             Type t = f.FieldType;
             if (v == null || (v is Array a && a.Length == 0))
@@ -426,7 +439,7 @@ public static class Art
                 if (made != null) f.SetValue(target, made);
             }
             else if (t.IsClass && t.IsDefined(typeof(SerializableAttribute)) && !typeof(UnityEngine.Object).IsAssignableFrom(t) && !(v is System.Collections.IEnumerable))
-                Fill(v, except);
+                Fill(v);
         }
     }
 

@@ -65,8 +65,8 @@ public class GameAudio : MonoBehaviour
         ambientStarted = true;
         ambientSrc.clip = ambient;
         // During a crossfade the ambient starts silent and Update raises it; with no intro playing
-        // it starts at its volume.
-        ambientSrc.volume = introSrc.isPlaying ? 0f : ambientVolume;
+        // it starts at the music level.
+        ambientSrc.volume = introSrc.isPlaying ? 0f : ambientVolume * MusicMul;
         ambientSrc.Play();
     }
 

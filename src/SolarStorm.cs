@@ -72,7 +72,8 @@ public class SolarStorm : MonoBehaviour
                     Hit();
                 }
             }
-            if (stormT >= duration) End();
+            // The storm ends once its duration is over and every wave has passed the ferry.
+            if (stormT >= duration && System.Array.IndexOf(waveHit, false, 0, Mathf.Min(waves, 3)) < 0) End();
         }
 
         // The visual level ramps over two real seconds, so it eases even while game time is

@@ -106,9 +106,9 @@ public class Tutorial : MonoBehaviour
         // настройка в главном меню: без обучения - обычный рейс
         if (PlayerPrefs.GetInt("set_tutorial", 1) == 0) run = false;
         BuildCovers();
-        // A drop into a work bay is accepted only after that bay is unlocked. Non-work bays always
-        // accept.
-        WeightDragger.dropFilter = seg => !seg.isWorkBay || unlocked.Contains(seg);
+        // A drop into a bay is accepted only after that bay is unlocked. The passenger ring always
+        // accepts.
+        WeightDragger.dropFilter = IsUnlocked;
         WeightDragger.onDropRefused = seg =>
         {
             if (seg == ship.prayer) hud.Toast("Не хватает членов экипажа", 2.5f);
@@ -1120,7 +1120,7 @@ public class Tutorial : MonoBehaviour
             StartCoroutine(SpendCrewChoice());
         }
         // Молельня ещё закрыта: подсказка
-        if (cm != null && cm.leftButton.wasPressedThisFrame && !OverUI() && !WeightDragger.locked
+        if (cm != null && cm.leftButton.wasPressedThisFrame && !OverUI() && !WeightDragger.locked && !hud.DialogWaiting && hud.dismissFrame != Time.frameCount
             && SegmentUnderMouse(cm) == ship.prayer && !unlocked.Contains(ship.prayer))
         {
             hud.Toast("Не хватает членов экипажа", 2.5f);

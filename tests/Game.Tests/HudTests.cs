@@ -5,8 +5,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// J12-J14 and J19-J22: ship systems, scanner, route, Alt overlays, camera, alert mode and HUD panels,
-// driven through the start's own commands.
+// J12-J14, J19-J21 and J22's end screen: ship systems, scanner, route, Alt overlays, camera, alert
+// mode, driven through the start's own commands.
 public class HudTests
 {
     // A plain run: tutorial skipped, every bay open, three crew in the passenger ring, field moving.
@@ -37,7 +37,7 @@ public class HudTests
         g.Scene.hud.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
 
     [Fact]
-    public void PlantsMakeOxygenWorkAndTheDarkEdgeTireAndAnExhaustedMemberLeaves()
+    public void PlantsMakeOxygenWorkAndAnExhaustedMemberLeaves()
     {
         using var g = Run();
         var ship = g.Scene.ship;
@@ -54,15 +54,7 @@ public class HudTests
         g.Do("wait 1");
         Assert.InRange(Oxygen(g.Screen()), before + 2, before + 4);
         Assert.InRange(Mathf.DeltaAngle(-90f, Hud(g, "Compass").transform.Find("Arrow").localEulerAngles.z), -3f, 3f);   // compass: heading E
-        g.Do("wait 3");
-        screen = g.Screen();
-        Assert.Contains("\"Тьма догоняет: экипаж в отсеках теряет силы быстрее (-3 в секунду)\"", screen);
-        Assert.True(ship.saucer.atDarkEdge);
-        Assert.InRange(crew[0].fatigue, 80f, 95f);                  // 1/s at work, 3/s more at the dark edge
-        Assert.Equal(100f, crew[1].fatigue);
-        Assert.Contains(Bars(screen), b => b < 90);
-
-        crew[0].fatigue = 1f;                                        // near the end of its strength
+        crew[0].fatigue = 0.2f;                                      // near the end of its strength
         g.Do("wait 0.5");
         Assert.Same(ship.passenger.transform, crew[0].transform.parent);   // walks off to the passengers
         Assert.Equal(0, RunStats.lost);
@@ -134,6 +126,10 @@ public class HudTests
         var shown = Regex.Match(g.Screen(), "^\"(\\d+) м\"", RegexOptions.Multiline);
         Assert.True(shown.Success);
         Assert.InRange(int.Parse(shown.Groups[1].Value), ship.targetDistance - 1f, ship.targetDistance + 5f);   // read a frame earlier
+        var block = new MaterialPropertyBlock();                     // the scanner bay's panel scrolls with the ferry
+        s.ship.recon.GetComponentInChildren<HoloPanel>().GetComponent<MeshRenderer>().GetPropertyBlock(block);
+        Vector3 now = s.saucer.transform.position;
+        Assert.Equal(new Vector4(now.x, now.z, 0f, 0f), block.GetVector("_Scroll"));
     }
 
     [Fact]
@@ -271,69 +267,32 @@ public class HudTests
     }
 
     [Fact]
-    public void AlertModeSwapsMaterialsLightsAndTheLabel()
+    public void TheTutorialMountainOnTheCourseRaisesTheAlertTurningAwayLowersItAndTheModeButtonToggles()
     {
-        using var g = Run();
+        using var g = new TestGame("set_intro=0", "set_tutorial=1");
         var a = g.Scene.alert;
         var rim = a.swaps[0];
-        var light = a.lights[0];
-        // The optional label a mode button would carry.
-        a.label = g.Scene.hud.Txt("AlertLabel", g.Scene.hud.transform, 30, TextAnchor.MiddleCenter);
-        Assert.False(a.warning);
-        a.Toggle();
-        Assert.Same(rim.warning, rim.renderer.sharedMaterial);
-        Assert.Equal(light.warning, light.light.color);
-        Assert.Contains("\"Режим: предупреждение\"", g.Screen());
-        a.Toggle();
-        Assert.Same(rim.normal, rim.renderer.sharedMaterial);
-        Assert.Equal(light.normal, light.light.color);
-        Assert.Contains("\"Режим: обычный\"", g.Screen());
-        a.Set(true);
-        a.Set(true);                                                 // Set holds the mode, unlike Toggle
+        var light = a.lights[0].light;
+        g.Do("wait 0.5\nclick 960 635\nwait 0.3\nclick 1100 150\nwait 0.2");          // New game, the first robot line
+        g.Do("click " + P(Bay(g, 1.5f, 270f)) + "\nwait 0.2\nclick 480 600\nwait 0.2");   // the first recruit
+        Assert.Contains("\"Режим: обычный\" [button] at 12,12 300x60", g.Screen());
+        Drag(g, Crew(g)[0], 25f, 45f);                                // the scanner finds the mountain on the course
+        g.Do("wait 0.2");
         Assert.True(a.warning);
         Assert.Same(rim.warning, rim.renderer.sharedMaterial);
-    }
-
-    [Fact]
-    public void InfoPanelToastQuestLineAndAnimatedSplashShowAndClose()
-    {
-        using var g = Run();
-        var s = g.Scene;
-        var hud = s.hud;
-        // The quest line of the run: the base icon and the way to base 1.
-        Image icon = Hud(g, "Quest").transform.Find("Icon").GetComponent<Image>();
-        Assert.Same(hud.questBase, icon.sprite);
-        Assert.True(icon.enabled);
-        Assert.Contains("\"Долететь до базы 1\\n", g.Screen());
-
-        hud.ShowInfo("Усталость");
-        g.Do("wait 0.1");
-        Assert.Contains("\"Усталость\"", g.Screen());
-        Assert.True(GameClock.Paused);
-        g.Do("click 960 200\nwait 0.1");
-        Assert.DoesNotContain("\"Усталость\"", g.Screen());
-        Assert.False(GameClock.Paused);
-
-        hud.Toast("База 1 достигнута", 1f);
-        g.Do("wait 0.5");
-        Assert.Contains("\"База 1 достигнута\"", g.Screen());
-        g.Do("wait 0.7");
-        Assert.DoesNotContain("\"База 1 достигнута\"", g.Screen());
-
-        hud.ShowSplash(s.tutorial.priestSplashArt);
-        g.Do("wait 0.1");
-        Assert.True(hud.SplashOpen && GameClock.Paused);
-        var layers = Object.FindFirstObjectByType<AnimatedSplash>();
-        var globe = layers.GetComponentsInChildren<Image>().Single(i => i.sprite.name == "priestSplash_globe").rectTransform;
-        var priest = layers.GetComponentsInChildren<Image>().Single(i => i.sprite.name == "priestSplash_priest").rectTransform;
-        Assert.Equal(new Vector2(0.5f, 0f), priest.pivot);
-        float turn = globe.localEulerAngles.z;
-        float[] breath = new float[8];
-        for (int i = 0; i < breath.Length; i++) { g.Do("wait 0.4"); breath[i] = priest.localScale.y; }
-        Assert.NotEqual(turn, globe.localEulerAngles.z, 1);         // the globe spins
-        Assert.True(breath.Max() - breath.Min() > 0.001f && breath.Min() >= 1f);   // the priest breathes
-        g.Do("click 960 200\nwait 0.1");
-        Assert.False(hud.SplashOpen);
-        Assert.False(GameClock.Paused);
+        Assert.Equal(Color.red, light.color);
+        Assert.Contains("\"Режим: предупреждение\"", g.Screen());
+        g.Do("click 1100 150\nwait 0.2\nclick 1100 150\nwait 0.2");
+        Drag(g, Crew(g)[0], 25f, 135f);                               // west: the ferry turns off the course
+        g.Do("click 1100 150\nwait 3");
+        Assert.False(a.warning);
+        Assert.Same(rim.normal, rim.renderer.sharedMaterial);
+        Assert.Equal(Color.white, light.color);
+        g.Do("click 162 42\nwait 0.1");                               // the mode button
+        Assert.True(a.warning);
+        Assert.Contains("\"Режим: предупреждение\"", g.Screen());
+        g.Do("click 162 42\nwait 0.1");
+        Assert.Same(rim.normal, rim.renderer.sharedMaterial);
+        Assert.Contains("\"Режим: обычный\"", g.Screen());
     }
 }

@@ -36,13 +36,16 @@ public class MenuTests
     [Fact]
     public void SettingsCycleAreKeptAndReadOnTheNextStart()
     {
-        using var g0 = new TestGame("set_intro=0", "set_tutorial=0");
+        using var g0 = new TestGame("set_intro=0", "set_tutorial=0", "set_music=0");
+        var ambient = g0.Scene.audio.GetComponents<AudioSource>().Single(a => a.loop);
+        g0.Do("wait 0.1");
+        Assert.True(ambient.isPlaying);
+        Assert.Equal(0f, ambient.volume);                              // no intro: the ambient starts at the music level
         g0.Do("wait 1\nclick 960 451");                                // Settings
-        Assert.Contains("\"Музыка: 100%\" [button] at 700,720", g0.Screen());
-        g0.Do("click 960 760\nclick 960 760\nclick 960 668");          // music twice, sounds once
+        Assert.Contains("\"Музыка: 0%\" [button] at 700,720", g0.Screen());
+        g0.Do("click 960 760\nclick 960 760\nclick 960 760\nclick 960 668");   // music 100, 75, 50, sounds once
         Assert.Equal(0.5f, GameAudio.MusicMul);
         Assert.Equal(0.75f, GameAudio.FxMul);
-        var ambient = g0.Scene.audio.GetComponents<AudioSource>().Single(a => a.loop);
         g0.Do("wait 2.5");                                             // the ambient eases to the music level
         Assert.Equal(0.5f, ambient.volume, 3);
         g0.Do("click 960 760\nclick 960 760\nclick 960 760");          // 25, 0, back to 100

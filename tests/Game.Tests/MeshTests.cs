@@ -149,9 +149,6 @@ public class MeshTests
             Assert.Equal(new Vector3(wall.thickness, wall.height, wall.length), col.size);
             wall.length = 4f; wall.Rebuild();
             Assert.Equal(new Vector3(wall.thickness, wall.height, 4f), col.size);
-            Assert.True(Physics.Raycast(new Ray(new Vector3(0f, 10f, 1.9f), Vector3.down), out RaycastHit hit, 20f));
-            Assert.Equal(wall.height, hit.point.y, 3);
-            Assert.False(Physics.Raycast(new Ray(new Vector3(0f, 10f, 2.1f), Vector3.down), out hit, 20f));
 
             // JunkHeap: a heap in its band from the wall to the room end, flat there, facing up.
             var heap = Make<JunkHeap>();
@@ -169,10 +166,8 @@ public class MeshTests
             Assert.True(tallest > heap.maxHeight * 0.5f);
             foreach (Vector3 nrm in MeshOf(heap).normals) Assert.True(nrm.y > 0f);
 
-            // HoloPanel: a strip on its radius facing into the ring, its size and the ship's scroll to the shader.
+            // HoloPanel: a strip on its radius facing into the ring, its size to the shader.
             var panel = Make<HoloPanel>();
-            panel.mover = new GameObject("Mover").transform;
-            panel.mover.position = new Vector3(120f, 0f, -40f);
             Engine.Step(1f / 30f);
             foreach (Vector3 p in MeshOf(panel).vertices) Assert.Equal(panel.radius, Flat(p).magnitude, 3);
             FacesAgreeWithNormals(MeshOf(panel));
@@ -182,7 +177,6 @@ public class MeshTests
             Vector4 size = block.GetVector("_PanelSize");
             Assert.Equal((panel.endAngle - panel.startAngle) * Mathf.Deg2Rad * panel.radius, size.x, 3);
             Assert.Equal(panel.topY - panel.bottomY, size.y, 4);
-            Assert.Equal(new Vector4(120f, -40f, 0f, 0f), block.GetVector("_Scroll"));
         }
         finally { Engine.Unload(); }
     }

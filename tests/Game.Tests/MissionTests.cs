@@ -141,17 +141,24 @@ public class MissionTests
     }
 
     [Fact]
-    public void SolarStormSpinsTheRingsTiresTheCrewInThreeWavesAndEndsOnAQuarterTurn()
+    public void StormsComeAfterBaseTwoSpinTheRingsTireTheCrewWithEveryWaveAndEndOnAQuarterTurn()
     {
         using var g = PlainRun();
         var s = g.Scene; var storm = s.storm;
-        storm.firstDelay = 0.5f; storm.duration = 8f; storm.waveSpeed = 1000f;   // waves at 3, 4 and 5 s
+        storm.firstDelay = 0.5f;                                   // its own waves: at 3, 9 and 15 s, 140 m/s
         var crew = s.crew.Where(w => w.gameObject.activeInHierarchy).ToList();
         Assert.Equal(3, crew.Count);
         Assert.All(crew, w => Assert.Same(s.ship.passenger.transform, w.transform.parent));   // no other fatigue there
         var rings = storm.rings.Select(r => r.transform).ToArray();
         float[] yaw0 = rings.Select(r => r.localEulerAngles.y).ToArray();
-        storm.active = true;                                       // as the arrival at base two does
+        for (int n = 1; n <= 2; n++)                               // the ferry set down at bases one and two
+        {
+            Assert.False(storm.active);
+            Vector3 p = s.saucer.transform.position;
+            s.saucer.transform.position = new Vector3(s.ship.baseWorld.x, p.y, s.ship.baseWorld.y);
+            g.Do("wait 0.2");
+        }
+        Assert.True(storm.active);
         Frames(g, 1.5f);
         Assert.True(storm.Raging);
         string screen = g.Screen();
@@ -162,10 +169,10 @@ public class MissionTests
         Assert.True(Mathf.DeltaAngle(yaw1[0], rings[0].localEulerAngles.y) > 5f);   // the rings turn opposite ways
         Assert.True(Mathf.DeltaAngle(yaw1[1], rings[1].localEulerAngles.y) < -5f);
 
-        Frames(g, 4f, () => RunStats.waves == 1);
+        Frames(g, 12f, () => RunStats.waves == 1);
         Assert.Contains("\"Волна шторма: экипаж устал\"", g.Screen());
         Assert.All(crew, w => Assert.Equal(100f - storm.waveFatigue, w.fatigue, 3));
-        Frames(g, 8f, () => !storm.Raging);
+        Frames(g, 30f, () => !storm.Raging);
         Frames(g, 2f);                                             // the rings finish their turn
         Assert.False(storm.Raging);
         Assert.Equal(1, RunStats.storms);
@@ -178,8 +185,9 @@ public class MissionTests
         Assert.DoesNotContain("Солнечный шторм:", g.Screen());
     }
 
+    // J17, with J22's splash and info panel as stage two shows them.
     [Fact]
-    public void AfterTheTutorialGoalsARingClickBringsThePriestWhoIsCarriedToPrayAndSitsAndStands()
+    public void AfterTheTutorialARingClickShowsTheSplashBringsThePriestToPrayAndTheFatigueInfoHoldsTheGame()
     {
         using var g = new TestGame("set_intro=0");
         UnityEngine.Random.InitState(7);
@@ -212,8 +220,17 @@ public class MissionTests
         Assert.True(s.tutorial.RunFinished);
         Assert.False(priest.gameObject.activeSelf);
 
-        ClickRing(g);                                              // stage two
-        Assert.True(s.hud.SplashOpen);
+        ClickRing(g);                                              // stage two: the splash holds the game, its layers move
+        Assert.True(s.hud.SplashOpen && GameClock.Paused);
+        var layers = UnityEngine.Object.FindFirstObjectByType<AnimatedSplash>().GetComponentsInChildren<UnityEngine.UI.Image>();
+        var globe = layers.Single(i => i.sprite.name == "priestSplash_globe").rectTransform;
+        var figure = layers.Single(i => i.sprite.name == "priestSplash_priest").rectTransform;
+        Assert.Equal(new Vector2(0.5f, 0f), figure.pivot);
+        float turn = globe.localEulerAngles.z;
+        float[] breath = new float[8];
+        for (int i = 0; i < breath.Length; i++) { g.Do("wait 0.4"); breath[i] = figure.localScale.y; }
+        Assert.NotEqual(turn, globe.localEulerAngles.z, 1);         // the globe spins
+        Assert.True(breath.Max() - breath.Min() > 0.001f && breath.Min() >= 1f);   // the priest breathes
         Assert.Contains("sprite Priest at ", g.Screen());
         Assert.Same(ship.passenger.transform, priest.transform.parent);
         Next(g);                                                   // the splash closes
@@ -229,7 +246,10 @@ public class MissionTests
         Assert.Contains("Что-то слаб я становлюсь.", g.Screen());
         Next(g); Next(g); Next(g);
         Assert.Contains("\"Усталость\\n\\nВ рабочих отсеках люди устают", g.Screen());
-        Next(g);
+        Assert.True(GameClock.Paused);
+        Next(g);                                                   // a click closes the info panel
+        Assert.DoesNotContain("\"Усталость\\n", g.Screen());
+        Assert.False(GameClock.Paused);
         Assert.True(ship.fatigueActive);
         Assert.True(s.field.moving);                               // the light band moves off
 
@@ -306,7 +326,14 @@ public class MissionTests
         var block = new MaterialPropertyBlock();
         bed.GetComponent<Renderer>().GetPropertyBlock(block);
         Assert.Same(bed.emptyTexture, block.GetTexture("_BaseMap"));
+        Frames(g, 10f, () => gardenBrain.CurrentActivity == null);
+        Assert.False(bed.full);                                    // a finished harvest leaves it empty
+        Assert.True(gardenBrain.Force("Посадка"));
+        Frames(g, 8f, () => bed.full);                             // planting fills it again
+        Assert.True(bed.full);
 
+        Assert.True(gardenBrain.Force("Урожай"));
+        Frames(g, 8f, () => !bed.full);
         Drag(g, gardener, Polar(5f, 270f));                        // taken away mid-harvest
         Assert.Null(gardenBrain.CurrentActivity);
         Assert.True(bed.full);
@@ -324,7 +351,7 @@ public class MissionTests
         area.spots[0].user = g.Scene.crew[1].GetComponent<CrewBrain>();
         for (int i = 0; i < 50; i++) Assert.Equal("Обход", area.PickActivity(brain).name);
         area.spots[0].user = null;
-        area.activities.Find(a => a.name == "Обход").weight = 0f;
+        foreach (var a in area.activities) a.weight = a.name == "Урожай" ? 1f : 0f;
         for (int i = 0; i < 50; i++) Assert.Equal("Урожай", area.PickActivity(brain).name);
     }
 

@@ -100,8 +100,10 @@ public class RunTests
         Assert.Contains("Новый рейс - новые гости. Привет.", g.Screen());   // a robot line waits for a click
         Assert.True(Cover(s.ship.engineering).Locked && Cover(s.ship.engineering).dust == 1f);
         Assert.False(Cover(s.ship.recon).Locked);
-        Continue(g);
-        Assert.Contains("Выбери новый персонал из толпы.", g.Screen());
+        g.Do("click " + P(Bay(g, 25f, 225f)) + "\nwait 0.2");             // on the locked prayer room: the line only goes on
+        string screen = g.Screen();
+        Assert.Contains("Выбери новый персонал из толпы.", screen);
+        Assert.DoesNotContain("Не хватает членов экипажа", screen);
         ClickRing(g);
         g.Do("click 480 600\nwait 0.2");
         var first = Aboard(g).Single();
@@ -110,7 +112,7 @@ public class RunTests
         Continue(g);                                                       // a drag hint does not wait for a click
         Assert.Contains("Отправь его сразу к Сканеру", g.Screen());
         Drag(g, first, 25f, 45f);
-        string screen = g.Screen();
+        screen = g.Screen();
         Assert.Contains("Сканер предупреждает тебя об опасности. Сверни с маршрута.", screen);
         Assert.Matches("\"49\\d м\"", screen);                               // the mountain ahead
         Assert.True(s.alert.warning);
@@ -227,6 +229,11 @@ public class RunTests
         Drag(g, first, 25f, 135f);                                          // engineering is still locked
         Assert.Same(s.ship.passenger.transform, first.transform.parent);
         Assert.Equal(home, first.transform.localPosition);
+        Drag(g, first, 25f, 225f);                                          // so is the prayer room: a toast says why
+        Assert.Same(s.ship.passenger.transform, first.transform.parent);
+        Assert.Contains("\"Не хватает членов экипажа\"", g.Screen());
+        g.Do("wait 2.5");
+        Assert.DoesNotContain("Не хватает членов экипажа", g.Screen());
 
         g.Do("click 960 1045\nwait 0.2");                                   // skip: everything opens
         var fourth = Recruit(g);
@@ -331,6 +338,7 @@ public class RunTests
         Assert.True(s.saucer.atDarkEdge);
         Assert.InRange(Across(), 265f, 265f + 40f * Driver.Step + 0.01f);     // the band moved on after the push
         Assert.Contains("Тьма догоняет", g.Screen());
+        Assert.InRange(crew[0].fatigue, 80f, 95f);                          // 1/s at work, 3/s more at the dark edge
         Drag(g, crew[1], 25f, 110f);
         Drag(g, crew[2], 25f, 160f);                                        // engineering leads: north-west, into the light
         g.Do("wait 8");

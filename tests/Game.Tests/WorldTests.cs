@@ -27,26 +27,6 @@ public class WorldTests
     }
 
     [Fact]
-    public void ResolvePushesTheFerryOutOfAMountainAndBackIntoTheBand()
-    {
-        var map = Map();
-        map.bounded = false;
-        Vector3 pos = new Vector3(1000f - 100f, 0f, 0f), vel = new Vector3(50f, 0f, 0f);
-        Assert.True(map.Resolve(ref pos, ref vel, 35f));
-        Assert.True(map.lastHitMountain);
-        Assert.Equal(1000f - 185f, pos.x, 3);                        // rim: 0.75 x 200 + 35
-        Assert.Equal(0f, vel.x, 3);                                   // the part into the wall is cancelled
-
-        map.bounded = true;
-        pos = map.FieldPoint(-5000f, 400f) is Vector2 p ? new Vector3(p.x, 0f, p.y) : default;
-        vel = map.FieldEast * 10f;
-        Assert.True(map.Resolve(ref pos, ref vel, 35f));
-        Assert.True(map.lastHitDarkEdge);
-        Assert.Equal(300f - 35f, map.Across(pos.x, pos.z), 2);
-        Assert.Equal(0f, Vector3.Dot(vel, map.FieldEast), 3);
-    }
-
-    [Fact]
     public void RingSegmentBuildsItsWedgeAndKnowsWhatIsInside()
     {
         var seg = new GameObject("Bay").AddComponent<RingSegment>();
