@@ -290,10 +290,8 @@ public class Scene
         GameHud.Place((RectTransform)alertBtn.transform, Vector2.zero, Vector2.zero, new Vector2(12, 12), new Vector2(312, 72));
         alertBtn.GetComponent<Image>().sprite = hud.buttonSprite;
         alertBtn.GetComponent<Button>().onClick.AddListener(alert.Toggle);
-        alert.label = new GameObject("Text", typeof(RectTransform), typeof(Text)).GetComponent<Text>();
-        alert.label.transform.SetParent(alertBtn.transform, false);
+        alert.label = hud.Txt("Text", alertBtn.transform, 24, TextAnchor.MiddleCenter);
         GameHud.Fill(alert.label.rectTransform);
-        alert.label.font = hud.font; alert.label.fontSize = 24; alert.label.alignment = TextAnchor.MiddleCenter; alert.label.raycastTarget = false;
         saucer.gameObject.AddComponent<OutlineToggle>();
         saucer.gameObject.AddComponent<WallHover>().cam = cam;
         dragger = saucer.gameObject.AddComponent<WeightDragger>();
