@@ -76,9 +76,7 @@ public class Scene
         // The moon: one map asset shared by the ferry, the terrain and the pads.
         map = ScriptableObject.CreateInstance<MoonMapData>();
         map.name = "MoonMap";
-        map.craters.Add(new MoonMapData.Crater { pos = new Vector2(-900f, 700f), radius = 120f });
-        map.craters.Add(new MoonMapData.Crater { pos = new Vector2(1500f, 2300f), radius = 90f });
-        map.mountains.Add(new MoonMapData.Mountain { pos = new Vector2(2600f, 1400f), radius = 200f, height = 60f });
+        map.Generate(new Rect(-4000f, -4000f, 8000f, 8000f), Vector2.zero, 600f, 8, 4);   // from its seed, the start kept clear
 
         // UI: menu, HUD, intro, sound.
         hud = new GameObject("HUD", typeof(RectTransform)).AddComponent<GameHud>();
@@ -128,6 +126,19 @@ public class Scene
 
     static BayCrewArea.Step Step(string goTo, string pose, float from, float to, BayCrewArea.Swap swap = BayCrewArea.Swap.None) =>
         new BayCrewArea.Step { goTo = goTo, pose = pose, seconds = new Vector2(from, to), swap = swap };
+
+    // A 300x60 button at the HUD canvas's left edge, y up from the bottom; returns its text.
+    Text HudButton(string name, float y, UnityEngine.Events.UnityAction onClick)
+    {
+        var btn = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
+        btn.transform.SetParent(hud.transform, false);
+        GameHud.Place((RectTransform)btn.transform, Vector2.zero, Vector2.zero, new Vector2(12, y), new Vector2(312, y + 60));
+        btn.GetComponent<Image>().sprite = hud.buttonSprite;
+        btn.GetComponent<Button>().onClick.AddListener(onClick);
+        Text label = hud.Txt("Text", btn.transform, 24, TextAnchor.MiddleCenter);
+        GameHud.Fill(label.rectTransform);
+        return label;
+    }
 
     // The ferry: a disk of seven bays, the rim around it, the walls between the rings.
     void BuildShip()
@@ -284,14 +295,10 @@ public class Scene
         var light = Add<Light>("AlertLight", saucer.transform, new Vector3(0f, 12f, 0f));
         alert.swaps = new[] { new AlertMode.Swap { renderer = rim.GetComponent<MeshRenderer>(), normal = rim.GetComponent<MeshRenderer>().sharedMaterial, warning = Art.Material("rim_warning") } };
         alert.lights = new[] { new AlertMode.LightSwap { light = light } };
-        // The mode button, bottom-left on the HUD's canvas: a click toggles the mode, its text shows it.
-        var alertBtn = new GameObject("Btn_Alert", typeof(RectTransform), typeof(Image), typeof(Button));
-        alertBtn.transform.SetParent(hud.transform, false);
-        GameHud.Place((RectTransform)alertBtn.transform, Vector2.zero, Vector2.zero, new Vector2(12, 12), new Vector2(312, 72));
-        alertBtn.GetComponent<Image>().sprite = hud.buttonSprite;
-        alertBtn.GetComponent<Button>().onClick.AddListener(alert.Toggle);
-        alert.label = hud.Txt("Text", alertBtn.transform, 24, TextAnchor.MiddleCenter);
-        GameHud.Fill(alert.label.rectTransform);
+        // The mode button, bottom-left on the HUD's canvas: a click toggles the mode, its text shows it;
+        // the drone's button just above it launches or lands the drone.
+        alert.label = HudButton("Btn_Alert", 12, alert.Toggle);
+        drone.buttonText = HudButton("Btn_Drone", 84, drone.Toggle);
         saucer.gameObject.AddComponent<OutlineToggle>();
         saucer.gameObject.AddComponent<WallHover>().cam = cam;
         dragger = saucer.gameObject.AddComponent<WeightDragger>();

@@ -82,6 +82,12 @@ public class MissionTests
         Vector3 at = s.saucer.transform.position;
         var aimed = s.holo.towers.Where(t => !t.verified).OrderBy(t => Vector2.Distance(t.worldXZ, new Vector2(at.x, at.z))).First();
         Assert.Equal(0.05f, drone.squashLeft.localScale.y, 2);   // wheels flat at home
+        g.Do("click 162 114\nwait 2");                            // the drone's button inflates the spheres
+        Assert.Equal(1f, drone.Inflation);
+        Assert.Contains("\"Дрон: посадка\" [button]", g.Screen());
+        g.Do("click 162 114\nwait 2");                            // and deflates them
+        Assert.Equal(0f, drone.Inflation);
+        Assert.Contains("\"Дрон: запуск\" [button]", g.Screen());
 
         var kicker = s.crew[0];
         Drag(g, kicker, Polar(24.6f, 120f));

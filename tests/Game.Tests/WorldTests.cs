@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -56,6 +57,11 @@ public class WorldTests
         g.Do("wait 0.2\nclick 960 635\nwait 0.5");
         MoonTerrain terrain = s.terrain;
         MoonMapData map = s.map;
+        // The map from its seed: the start clear of every mountain and every crater's rim, craters clear of mountains.
+        Assert.Equal((8, 4), (map.craters.Count, map.mountains.Count));
+        Assert.All(map.mountains, m => Assert.True(m.pos.magnitude >= 600f + m.radius));
+        Assert.All(map.craters, c => Assert.True(c.pos.magnitude >= 600f + c.radius * 1.6f
+            && map.mountains.TrueForAll(m => Vector2.Distance(m.pos, c.pos) >= m.radius + c.radius * 1.6f)));
         Vector3 ship = s.saucer.transform.position;
         int range = Mathf.CeilToInt(terrain.loadRadius / terrain.chunkSize) + 1, built = 0;
         for (int i = -range; i <= range; i++)
@@ -122,7 +128,12 @@ public class WorldTests
         var tex = (Texture2D)Shader.GetGlobalTexture("_PHeightTex");
         Vector4 rect = Shader.GetGlobalVector("_PHeightRect");
         float Baked(Vector2 p) => tex.GetPixel((int)((map.Across(p.x, p.y) - rect.x) * rect.z * tex.width), (int)((map.Along(p.x, p.y) - rect.y) * rect.w * tex.height)).r;
-        Vector2 crater = map.craters[0].pos;
+        // Carried along the field abreast of a crater the baked strip reaches across: it is baked there.
+        Vector2 crater = map.craters.First(c => map.Across(c.pos.x, c.pos.y) - rect.x is > 100f and < 1900f).pos;
+        Vector3 at = s.saucer.transform.position;
+        s.saucer.transform.position += map.FieldNorth * (map.Along(crater.x, crater.y) - map.Along(at.x, at.z));
+        g.Do("wait 0.1");
+        rect = Shader.GetGlobalVector("_PHeightRect");
         Assert.True(Baked(crater) < -15f);                                 // the big crater's bowl
         Assert.Equal(0.8f, Baked(new Vector2(s.saucer.transform.position.x, s.saucer.transform.position.z)), 3);
 
