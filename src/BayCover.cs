@@ -34,6 +34,7 @@ public class BayCover : MonoBehaviour
     float darkTarget;
     float glowTarget;
     Material mat;
+    Mesh mesh;
 
     /// <summary>True while the dust is set on.</summary>
     public bool Locked => dustTarget > 0.5f;
@@ -54,12 +55,20 @@ public class BayCover : MonoBehaviour
         // Rendering layer 1 is assigned explicitly; changing it affects which URP light and
         // renderer features see the cover.
         r.renderingLayerMask = 1;
-        GetComponent<MeshFilter>().sharedMesh = Prism();
+        GetComponent<MeshFilter>().sharedMesh = mesh = Prism();
         // Targets start at the inspector values so the cover does not fade on its first frame.
         dustTarget = dust;
         darkTarget = dark;
+        glowTarget = glow;
         BuildPuffs();
         Apply();
+    }
+
+    // The material copy and the mesh are this cover's own, so they go with it.
+    void OnDestroy()
+    {
+        if (mat != null) Destroy(mat);
+        if (mesh != null) Destroy(mesh);
     }
 
     /// <summary>Dust puff sprites scattered over the sector, their number set by the floor area.</summary>

@@ -50,10 +50,10 @@ public class CurvedPicture : MonoBehaviour
         for (int i = 0; i <= steps; i++)
         {
             float t = (float)i / steps;
-            // Facing outward the sweep runs from the high angle down, so u still runs left to
-            // right for a viewer outside the circle.
-            float a = (faceOutward ? centerAngle + arc * 0.5f - arc * t
-                                   : centerAngle - arc * 0.5f + arc * t) * Mathf.Deg2Rad;
+            // Facing outward the sweep runs from the low angle up, so u runs left to right for a
+            // viewer outside the circle; facing inward it runs from the high angle down.
+            float a = (faceOutward ? centerAngle - arc * 0.5f + arc * t
+                                   : centerAngle + arc * 0.5f - arc * t) * Mathf.Deg2Rad;
             Vector3 outward = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
 
             v[i * 2 + 0] = outward * radius + Vector3.up * bottom;

@@ -441,10 +441,11 @@ public class GameHud : MonoBehaviour {
         // state.
         GameClock.Time += GameClock.Delta; // timer follows the scaled delta, Pause stops it
 
-        // A click on the skip button does not also count as continuing the dialogue.
+        // A click on the skip button, or one spent closing an overlay above, does not also count
+        // as continuing the dialogue.
         mouse = Mouse.current;
         if (waitingClick && mouse != null && mouse.leftButton.wasPressedThisFrame
-            && !OverSkip(mouse.position.ReadValue())) {
+            && !OverSkip(mouse.position.ReadValue()) && dismissFrame != Time.frameCount) {
             clicked = true; waitingClick = false; blocker.SetActive(false); dismissFrame = Time.frameCount;
             GameAudio.Play(GameAudio.Fx.Click);
         }

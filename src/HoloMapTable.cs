@@ -82,9 +82,9 @@ public class HoloMapTable : MonoBehaviour
         {
             int b = i * 2, q = i * 6;
             // Two triangles per quad between rings i and i+1; inner vertices are even, outer
-            // vertices are odd.
-            idx[q] = b; idx[q + 1] = b + 1; idx[q + 2] = b + 3;
-            idx[q + 3] = b; idx[q + 4] = b + 3; idx[q + 5] = b + 2;
+            // vertices are odd. Wound to face up for an increasing sweep.
+            idx[q] = b; idx[q + 1] = b + 3; idx[q + 2] = b + 1;
+            idx[q + 3] = b; idx[q + 4] = b + 2; idx[q + 5] = b + 3;
         }
         mesh.Clear();
         mesh.vertices = v;

@@ -44,8 +44,8 @@ public class MoonTerrain : MonoBehaviour
         foreach (var kv in chunks)
         {
             if (kv.Value == null) continue;
-            MeshFilter mf = kv.Value.GetComponent<MeshFilter>();
-            if (mf && mf.sharedMesh) DestroyImmediate(mf.sharedMesh);
+            foreach (MeshFilter mf in kv.Value.GetComponentsInChildren<MeshFilter>())
+                if (mf.sharedMesh) DestroyImmediate(mf.sharedMesh);
             DestroyImmediate(kv.Value);
         }
         chunks.Clear();

@@ -238,6 +238,7 @@ public static class RunSave
             // modified.
             foreach (var w in d.crew) Character(t, w.character);
             if (d.priest != null) Character(t, d.priest.character);
+            foreach (var c in d.chairs) Character(t, c.owner);
             var rings = saucer.GetComponentsInChildren<SaucerRing>(true);
             if (d.rings.Count != rings.Length || (comms != null && d.chairs.Count != comms.chairs.Count))
                 throw new Exception("Состав корабля изменился");

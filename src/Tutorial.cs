@@ -44,6 +44,9 @@ public class Tutorial : MonoBehaviour
     private bool crowdForced;
     private bool priestPending;
     private bool stage2Running;
+    // The drop handler of the wait for the drone kick; Skip and OnDestroy remove it along with
+    // that wait.
+    private System.Action<SaucerWeight> onDrop;
     private int keyQE, keyAlt, keyTilt;
     public float newCrowdDelay = 5f;
     [Tooltip("Crew figures on board (all start hidden; one appears per selection)")]
@@ -179,6 +182,7 @@ public class Tutorial : MonoBehaviour
     private void OnDestroy()
     {
         WeightDragger.onDropped -= OnDroppedForPriest;
+        WeightDragger.onDropped -= onDrop;
         // Static hooks are cleared here so they do not keep calling into a destroyed object.
         WallHover.block = null;
         WeightDragger.dropFilter = null;
@@ -320,7 +324,7 @@ public class Tutorial : MonoBehaviour
 
         // Ждём, пока игрок поставит кого-нибудь в инженерный: он и запустит дрон пинком
         SaucerWeight kicker = null;
-        System.Action<SaucerWeight> onDrop = delegate(SaucerWeight w)
+        onDrop = delegate(SaucerWeight w)
         {
             if (w != null && !w.npc && w.transform.parent == ship.engineering.transform) kicker = w;
         };
@@ -552,6 +556,7 @@ public class Tutorial : MonoBehaviour
         // Any running tutorial coroutine is stopped first, so none of its pending steps can
         // re-lock bays or re-hold the clock after skipping.
         StopAllCoroutines();
+        WeightDragger.onDropped -= onDrop;
         selecting = false;
         waitingPassenger = false;
         crewTimerOn = true;
@@ -584,7 +589,7 @@ public class Tutorial : MonoBehaviour
         if (crowd != null) crowd.SetVisible(true);
         ship.saucer.autopilot = false;
         // минимум трое на борту
-        while (ActiveCrew().Count < 3 && ActiveCrew().Count < crewPool.Count) Spawn(candidates[0]);
+        while (ActiveCrew().Count < 3 && crewPool.Exists(delegate(SaucerWeight x) { return x != null && !x.gameObject.activeSelf; })) Spawn(candidates[0]);
         if (!ship.oxygenActive)
         {
             ship.oxygen = 100f;

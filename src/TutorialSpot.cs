@@ -41,7 +41,8 @@ public class TutorialSpot : MonoBehaviour {
         l.shadows = LightShadows.None;
         // The URP light data may already exist on the new object; reuse it rather than adding a
         // second one.
-        var d = go.GetComponent<UniversalAdditionalLightData>() ?? go.AddComponent<UniversalAdditionalLightData>();
+        var d = go.GetComponent<UniversalAdditionalLightData>();
+        if (d == null) d = go.AddComponent<UniversalAdditionalLightData>();
         // The glow is parented to this object, not to the light, so it can be placed and rotated
         // apart from the cone.
         var gm = new GameObject("Glow"); gm.transform.SetParent(transform, false);

@@ -114,6 +114,9 @@ public class MeshTests
             Assert.Equal(picture.width, Vector3.Angle(new Vector3(pv[0].x, 0f, pv[0].z), new Vector3(pv[pv.Length - 1].x, 0f, pv[pv.Length - 1].z)) * Mathf.Deg2Rad * picture.radius, 2);
             FacesAgreeWithNormals(MeshOf(picture));
             foreach (Vector3 nrm in MeshOf(picture).normals) Assert.True(nrm.x * pv[0].x + nrm.z * pv[0].z > 0f);
+            Vector2[] puv = MeshOf(picture).uv;                       // u runs left to right for a viewer outside
+            Vector3 viewerRight = Vector3.Cross(Vector3.up, -MeshOf(picture).normals[0]);
+            Assert.True((puv[2].x - puv[0].x) * Vector3.Dot(pv[2] - pv[0], viewerRight) > 0f);
 
             // WireSphere: closed hoops of tube on its radius.
             var sphere = Make<WireSphere>();
@@ -254,6 +257,7 @@ public class MeshTests
             Assert.Equal(holo.height, p.y, 4);
             Assert.InRange(Flat(p).magnitude, holo.innerRadius - 1e-3f, holo.outerRadius + 1e-3f);
         }
+        FacesAgreeWithNormals(MeshOf(holo));                             // seen from above
 
         // TutorialSpot: a cone from above on the figure's feet and one on the bay's middle.
         var spot = s.tutorial.spot;

@@ -271,6 +271,14 @@ public class MissionTests
         });
         Assert.True(walked && sat && stood);
         Assert.StartsWith("prayer_stretch_", sr.sprite.name);
+
+        // A robot line under the info panel: the click that closes the panel leaves the line waiting.
+        s.hud.Say("Line", true);
+        s.hud.ShowInfo("Info");
+        Next(g);
+        Assert.True(!s.hud.InfoOpen && s.hud.DialogWaiting);
+        Next(g);
+        Assert.False(s.hud.DialogWaiting);
     }
 
     [Fact]

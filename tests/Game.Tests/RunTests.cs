@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -91,10 +92,10 @@ public class RunTests
         Assert.Contains("Отправь его сразу к Сканеру", screen);
     }
 
-    [Fact]
-    public void TutorialPlaysThroughEveryStepToTheLandingPadsAndTheBaseArrow()
+    // A new run with the tutorial, played up to the wait for someone in engineering to kick the
+    // drone; returns the first recruit.
+    static SaucerWeight TutorialToTheDroneKick(TestGame g)
     {
-        using var g = new TestGame("set_intro=0", "set_tutorial=1");
         var s = g.Scene;
         g.Do("wait 0.5\nclick 960 635\nwait 2");
         Assert.Contains("Новый рейс - новые гости. Привет.", g.Screen());   // a robot line waits for a click
@@ -148,12 +149,21 @@ public class RunTests
         Assert.Contains("Когда Земля перестала отвечать", g.Screen());
         Continue(g);
         Assert.Contains("отправляй Едрон.", g.Screen());
+        return first;
+    }
+
+    [Fact]
+    public void TutorialPlaysThroughEveryStepToTheLandingPadsAndTheBaseArrow()
+    {
+        using var g = new TestGame("set_intro=0", "set_tutorial=1");
+        var s = g.Scene;
+        var first = TutorialToTheDroneKick(g);
         Drag(g, first, 25f, 120f);                                         // the kick launches the drone
         for (int i = 0; i < 20 && !g.Screen().Contains("Ну что ж"); i++) g.Do("wait 1");
         Assert.Contains("Ну что ж, ты вроде всё понял, удачи на маршруте!", g.Screen());
         Assert.Contains(s.glider.state, new[] { GliderMission.State.Leaving, GliderMission.State.Away });
         Continue(g);
-        screen = g.Screen();
+        string screen = g.Screen();
         Assert.Contains("А, ну это сам поймёшь, зачем нужно.", screen);
         Assert.Contains("\"m/s\"", screen);
         Assert.False(Cover(s.ship.electrical).Locked);
@@ -199,6 +209,23 @@ public class RunTests
         Assert.Equal(3, Aboard(g).Length);
         Assert.Same(s.ship.prayer.transform, s.priest.transform.parent);
         Assert.True(s.field.moving && s.ship.fatigueActive && s.ship.oxygenActive);
+    }
+
+    // Skipped while the drone kick is awaited, with an empty slot in a pool of two: the skip ends
+    // with the two aboard, and the wait's drop handler goes with the tutorial.
+    [Fact]
+    public async Task SkipWhileTheDroneKickIsAwaitedEndsAndDropsTheWait()
+    {
+        using var g = new TestGame("set_intro=0", "set_tutorial=1");
+        var s = g.Scene;
+        TutorialToTheDroneKick(g);
+        int handlers = WeightDragger.onDropped.GetInvocationList().Length;
+        s.tutorial.crewPool.RemoveRange(2, s.tutorial.crewPool.Count - 2);
+        s.tutorial.crewPool.Add(null);
+        await Task.Run(() => g.Do("click 960 1045\nwait 0.2")).WaitAsync(TimeSpan.FromSeconds(60));   // a hang times out
+        Assert.True(s.tutorial.RunFinished);
+        Assert.Equal(2, Aboard(g).Length);
+        Assert.Equal(handlers - 1, WeightDragger.onDropped.GetInvocationList().Length);
     }
 
     [Fact]
